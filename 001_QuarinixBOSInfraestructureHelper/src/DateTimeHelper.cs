@@ -51,12 +51,12 @@ namespace Quarinix.BOS.Infraestructure.Helpers
         /// </returns>
         public DateTime toDateISO(string date)
         {
-            DateTime _dt = DateTime.Parse(date);
             string _date;
             // The position of "T" tells the two forms apart. In basic form the eight digits
             // yyyyMMdd put it at index 8. In extended form yyyy-MM-dd puts it at index 10. Text
-            // without a "T" gives -1, and Substring then throws.
+            // without a "T" is a date alone, and all of it is the date part.
             int dateItIndex = date.IndexOf("T");
+            if (dateItIndex < 0) dateItIndex = date.Length;
             _date = date.Substring(0, dateItIndex);
             if (dateItIndex == 8)
             {
