@@ -79,7 +79,9 @@ namespace Quarinix.BOS.Stubs
                     HttpListenerContext context;
                     try { context = m_Listener.GetContext(); }
                     catch (Exception) { return; }
-                    Atender(context);
+                    // Un cliente que se desconecta antes de la respuesta no detiene al servidor.
+                    try { Atender(context); }
+                    catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
         }
