@@ -14,7 +14,7 @@ namespace Quarinix.BOS.Examples
         /// <summary>
         /// URL base de destino, de la variable de ambiente PROXY_DESTINO que pone el comando de arranque.
         /// </summary>
-        private static readonly string m_Destino = (Environment.GetEnvironmentVariable("PROXY_DESTINO") ?? "http://127.0.0.1:8080").TrimEnd('/');
+        private static readonly string m_Destino = Environment.GetEnvironmentVariable("PROXY_DESTINO").TrimEnd('/');
 
         public bool IsReusable
         {

@@ -5,11 +5,12 @@
 set -e
 DIR="$(cd "$(dirname "$0")" && pwd)"
 PUERTO="${1:?Uso: start.sh <puerto> [URL base destino]}"
+PUERTO_FASTCGI=$((PUERTO + 1))
 export PROXY_DESTINO="${2:-http://127.0.0.1:8080}"
 dotnet build "$DIR/Proxy.csproj" -nologo -v q
 RUN="$(mktemp -d)"
-sed -e "s#DIR_APLICACION#$DIR#; s/PUERTO_FASTCGI/$((PUERTO + 1))/; s/PUERTO/$PUERTO/" "$DIR/nginx.conf" > "$RUN/nginx.conf"
-fastcgi-mono-server4 /applications=/:"$DIR" /socket=tcp:127.0.0.1:$((PUERTO + 1)) < /dev/null &
+sed -e "s#DIR_APLICACION#$DIR#; s/PUERTO_FASTCGI/$PUERTO_FASTCGI/; s/PUERTO/$PUERTO/" "$DIR/nginx.conf" > "$RUN/nginx.conf"
+fastcgi-mono-server4 /applications=/:"$DIR" /socket=tcp:127.0.0.1:$PUERTO_FASTCGI < /dev/null &
 FASTCGI=$!
 nginx -p "$RUN" -c "$RUN/nginx.conf" -e stderr -g "daemon off;" &
 NGINX=$!

@@ -31,14 +31,16 @@ namespace Quarinix.BOS.Stubs
                 Console.Error.WriteLine("Uso: BOSServer.exe <puerto> <llave de solicitud> [vigencia del token en segundos]");
                 Environment.Exit(2);
             }
-            BOSServer servidor = new BOSServer(int.Parse(args[0]), args[1], args.Length > 2 ? int.Parse(args[2]) : 1200);
+            BOSServer servidor = new BOSServer(int.Parse(args[0]), args[1], args.Length > 2 ? int.Parse(args[2]) : VigenciaPorOmision);
             servidor.Iniciar();
             Console.WriteLine("BOS stand-in escuchando en " + servidor.URL);
             Thread.Sleep(Timeout.Infinite);
         }
         #endregion
 
+        private const string RutaBase = "/API/WebServices/";
         private const string RutaToken = "Seguridad/AutorizacionToken.aspx";
+        private const int VigenciaPorOmision = 1200;
 
         private readonly HttpListener m_Listener = new HttpListener();
         private readonly string m_SolicitudKey;
@@ -53,11 +55,11 @@ namespace Quarinix.BOS.Stubs
         /// <param name="puerto">Puerto de 127.0.0.1 donde escucha.</param>
         /// <param name="solicitudKey">Llave de solicitud con la que se validan los tokens pedidos.</param>
         /// <param name="vigenciaSegundos">Vigencia de cada token emitido, 20 minutos por omisión.</param>
-        public BOSServer(int puerto, string solicitudKey, int vigenciaSegundos = 1200)
+        public BOSServer(int puerto, string solicitudKey, int vigenciaSegundos = VigenciaPorOmision)
         {
             m_SolicitudKey = solicitudKey;
             m_VigenciaSegundos = vigenciaSegundos;
-            URL = "http://127.0.0.1:" + puerto + "/API/WebServices/";
+            URL = "http://127.0.0.1:" + puerto + RutaBase;
             m_Listener.Prefixes.Add(URL);
         }
 
@@ -97,7 +99,7 @@ namespace Quarinix.BOS.Stubs
         private void Atender(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
-            string ruta = request.Url.AbsolutePath.Substring("/API/WebServices/".Length);
+            string ruta = request.Url.AbsolutePath.Substring(RutaBase.Length);
             int status = 200;
             string respuesta;
             try
@@ -112,8 +114,7 @@ namespace Quarinix.BOS.Stubs
                     string token = request.QueryString["AutToken"];
                     if (token == null || !m_Tokens.TryGetValue(token, out vigencia) || vigencia <= DateTime.Now)
                         throw new ErrorHttp(401, "Token invalido o vencido");
-                    string cuerpo = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-                    respuesta = Ejecutar(request.HttpMethod, ruta, request, cuerpo).ToString();
+                    respuesta = Ejecutar(ruta, request).ToString();
                 }
             }
             catch (Exception ex)
@@ -155,24 +156,24 @@ namespace Quarinix.BOS.Stubs
         /// <summary>
         /// Atiende un verbo sobre la colección en memoria de la ruta dada.
         /// </summary>
-        private JToken Ejecutar(string verbo, string ruta, HttpListenerRequest request, string cuerpo)
+        private JToken Ejecutar(string ruta, HttpListenerRequest request)
         {
             List<JObject> coleccion;
             if (!m_Colecciones.TryGetValue(ruta, out coleccion))
                 m_Colecciones[ruta] = coleccion = new List<JObject>();
 
-            switch (verbo)
+            switch (request.HttpMethod)
             {
                 case "GET":
                     IEnumerable<string> filtros = request.QueryString.AllKeys.Where(k => k != "AutToken");
                     return new JArray(coleccion.Where(r => filtros.All(k => r[k] != null && r[k].ToString() == request.QueryString[k])));
                 case "POST":
-                    JObject nuevo = LeerObjeto(cuerpo);
+                    JObject nuevo = LeerObjeto(request);
                     nuevo["id"] = ++m_UltimoId;
                     coleccion.Add(nuevo);
                     return nuevo;
                 case "PUT":
-                    JObject cambios = LeerObjeto(cuerpo);
+                    JObject cambios = LeerObjeto(request);
                     return JsonHelper.Instancia.mergeUnion(Buscar(coleccion, (string)cambios["id"]), cambios, null);
                 case "DELETE":
                     JObject borrado = Buscar(coleccion, request.QueryString["id"]);
@@ -183,9 +184,9 @@ namespace Quarinix.BOS.Stubs
             }
         }
 
-        private static JObject LeerObjeto(string cuerpo)
+        private static JObject LeerObjeto(HttpListenerRequest request)
         {
-            try { return JObject.Parse(cuerpo); }
+            try { return JObject.Parse(new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd()); }
             catch (Exception) { throw new ErrorHttp(400, "El cuerpo no es un objeto JSON"); }
         }
 
