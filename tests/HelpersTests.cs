@@ -93,6 +93,10 @@ namespace Quarinix.BOS.Tests
             Assert.Equal(20, (int)json["b"]["c"]);
             Assert.Equal(3, (int)json["b"]["d"]);
             Assert.Equal(5, (int)json["e"]);
+
+            JObject mapeado = JsonHelper.Instancia.mergeUnion(JObject.Parse("{\"nombre\":\"?\"}"),
+                JObject.Parse("{\"name\":\"Ana\",\"activo\":true}"), new Dictionary<string, string> { { "nombre", "name" } });
+            Assert.Equal("{\"nombre\":\"Ana\",\"activo\":true}", mapeado.ToString(Newtonsoft.Json.Formatting.None));
         }
 
         [Fact]

@@ -413,9 +413,11 @@ namespace Quarinix.BOS.Infraestructure.Helpers
         {
             // First the keys the destination already has take the source values. Then the source
             // keys it lacks are added. The result is the destination's keys plus the source's,
-            // with source values winning on shared keys.
+            // with source values winning on shared keys. The map goes from destination path to
+            // source key; mergeAdd reads it the other way round and on the top level only.
             jsonDest = mergeOverwrite(jsonDest, jsonSource, JsonMap);
-            jsonDest = mergeAdd(jsonDest, jsonSource, JsonMap);
+            jsonDest = mergeAdd(jsonDest, jsonSource, JsonMap?.Where(p => !p.Key.Contains("."))
+                .GroupBy(p => p.Value).ToDictionary(g => g.Key, g => g.First().Key));
 
             return jsonDest;
         }
