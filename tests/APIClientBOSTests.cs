@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Quarinix.BOS.Tests
@@ -28,7 +29,7 @@ namespace Quarinix.BOS.Tests
             int puerto = PuertoLibre();
             BOSServer servidor = new BOSServer(puerto, Llave, vigenciaSegundos);
             servidor.Iniciar();
-            try { prueba("127.0.0.1:" + puerto); }
+            try { prueba("http://127.0.0.1:" + puerto); }
             finally { servidor.Detener(); }
         }
 
@@ -75,6 +76,21 @@ namespace Quarinix.BOS.Tests
                 Thread.Sleep(2100);
                 Assert.Single((JArray)cliente.ExecuteGET("Clientes", null));
             });
+        }
+
+        [Fact]
+        public void sin_esquema_el_token_se_pide_por_HTTPS()
+        {
+            TcpListener servidor = new TcpListener(IPAddress.Loopback, 0);
+            servidor.Start();
+            Task llamada = Task.Run(() => new APIClientBOS(Llave, "127.0.0.1:" + ((IPEndPoint)servidor.LocalEndpoint).Port).ExecuteGET("Clientes", null));
+            using (TcpClient conexion = servidor.AcceptTcpClient())
+            {
+                // 0x16: registro de handshake de TLS, no el texto "GET" de HTTP.
+                Assert.Equal(0x16, conexion.GetStream().ReadByte());
+            }
+            servidor.Stop();
+            Assert.Contains("EA1", Assert.Throws<AggregateException>(() => llamada.Wait()).InnerException.Message);
         }
 
         [Fact]

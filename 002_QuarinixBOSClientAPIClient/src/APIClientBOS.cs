@@ -21,7 +21,8 @@ namespace Quarinix.BOS.Client.APIClient
         {
             m_SolicitudKey = solicitudKey;
             m_URL = URL;
-            restClient = new RestClient("http://" + m_URL + "/API/WebServices/");
+            // Sin esquema en la URL se usa HTTPS; un esquema explícito (http:// para un servidor local) se respeta.
+            restClient = new RestClient((m_URL.Contains("://") ? m_URL : "https://" + m_URL) + "/API/WebServices/");
         }
 
         private void autorizacionToken()

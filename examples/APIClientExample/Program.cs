@@ -12,14 +12,14 @@ namespace Quarinix.BOS.Examples
     public class Program
     {
         /// <summary>
-        /// Uso: APIClientExample.exe &lt;host:puerto&gt; &lt;llave de solicitud&gt; &lt;GET|POST|PUT|DELETE&gt; &lt;ruta&gt;
+        /// Uso: APIClientExample.exe &lt;[http://]host:puerto&gt; &lt;llave de solicitud&gt; &lt;GET|POST|PUT|DELETE&gt; &lt;ruta&gt;
         /// [cuerpo JSON para POST y PUT | nombre=valor ... para GET y DELETE].
         /// </summary>
         public static int Main(string[] args)
         {
             if (args.Length < 4)
             {
-                Console.Error.WriteLine("Uso: APIClientExample.exe <host:puerto> <llave de solicitud> <GET|POST|PUT|DELETE> <ruta> [JSON | nombre=valor ...]");
+                Console.Error.WriteLine("Uso: APIClientExample.exe <[http://]host:puerto> <llave de solicitud> <GET|POST|PUT|DELETE> <ruta> [JSON | nombre=valor ...]");
                 return 2;
             }
 
