@@ -83,12 +83,18 @@ namespace Quarinix.BOS.Infraestructure.Helpers
             {
                 //Copia el contenido del request original del cliente hacia el destino
                 Stream RequestStream = destination.GetRequestStream();
-                // The input stream may already have been read earlier in the pipeline. Rewinding
-                // ensures the whole body is forwarded.
-                source.InputStream.Position = 0;
-                source.InputStream.CopyTo(RequestStream);
-                //Cierra la entrada de stream en el destino.
-                RequestStream.Close();
+                try
+                {
+                    // The input stream may already have been read earlier in the pipeline. Rewinding
+                    // ensures the whole body is forwarded.
+                    source.InputStream.Position = 0;
+                    source.InputStream.CopyTo(RequestStream);
+                }
+                finally
+                {
+                    //Cierra la entrada de stream en el destino, también si la copia falla.
+                    RequestStream.Close();
+                }
             }
 
 

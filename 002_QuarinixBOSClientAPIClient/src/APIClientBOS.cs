@@ -74,6 +74,10 @@ namespace Quarinix.BOS.Client.APIClient
                     m_AutorizacionToken = resContent["autToken"].ToString();
                     m_FechaValidez = resContent["FechaValidez"].Value<DateTime>();
                 }
+                else
+                {
+                    throw new ApplicationException("La respuesta no trae autToken");
+                }
             }
             catch (Exception ex)
             {
