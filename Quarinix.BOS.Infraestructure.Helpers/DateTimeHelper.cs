@@ -55,10 +55,10 @@ namespace Quarinix.BOS.Infraestructure.Helpers
             // The position of "T" tells the two forms apart. In basic form the eight digits
             // yyyyMMdd put it at index 8. In extended form yyyy-MM-dd puts it at index 10. Text
             // without a "T" is a date alone, and all of it is the date part.
-            int dateItIndex = date.IndexOf("T");
-            if (dateItIndex < 0) dateItIndex = date.Length;
-            _date = date.Substring(0, dateItIndex);
-            if (dateItIndex == 8)
+            int tIndex = date.IndexOf("T");
+            if (tIndex < 0) tIndex = date.Length;
+            _date = date.Substring(0, tIndex);
+            if (tIndex == 8)
             {
                 return DateTime.ParseExact(_date, "yyyyMMdd", CultureInfo.InvariantCulture);
             }

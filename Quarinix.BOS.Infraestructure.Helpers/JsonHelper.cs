@@ -380,7 +380,7 @@ namespace Quarinix.BOS.Infraestructure.Helpers
                 string key;
                 JToken jsonToken;
 
-                string newPath_name;
+                string destKey;
 
                 foreach (KeyValuePair<string, JToken> sub_property in jsonSource)
                 {
@@ -389,17 +389,17 @@ namespace Quarinix.BOS.Infraestructure.Helpers
                     jsonToken = sub_property.Value;
 
 
-                    newPath_name = key;
+                    destKey = key;
 
                     if (JsonMap != null && JsonMap.ContainsKey(key))
                     {
-                        newPath_name = JsonMap[key];
+                        destKey = JsonMap[key];
                     }
 
 
-                    if (jsonDest[newPath_name] == null)
+                    if (jsonDest[destKey] == null)
                     {
-                        jsonDest[newPath_name] = jsonToken.DeepClone();
+                        jsonDest[destKey] = jsonToken.DeepClone();
                     }
 
                 }
