@@ -101,11 +101,9 @@ namespace Quarinix.BOS.Infraestructure.Helpers
         {
             // One object per row in row order. An empty table gives an empty array.
             JArray json = new JArray();
-            JObject jsonpart;
             for (int i = 0; i < dtTable.Rows.Count; i++)
             {
-                jsonpart = DataRowToJson(dtTable, i);
-                json.Add(jsonpart);
+                json.Add(DataRowToJson(dtTable, i));
             }
             return json;
         }
